@@ -6,6 +6,7 @@ using SkiaSharp;
 using WelbeTia;
 using WelbeTia.Services;
 using BriroLix.Services;
+using AllatoPeopleCounting.UI;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -4,6 +4,7 @@ using ClosedXML.Excel;
 using WelbeTia.Models;
 using WelbeTia.Services;
 using BriroLix.Services;
+using AllatoPeopleCounting.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -1080,7 +1081,7 @@ namespace WelbeTia
             {
 
 
-                var json = await _customerFlowService.GetInOutCountAsync(start, totalMinutes, chartType: 1, ip: ip, salt: salt);
+                var json = await _customerFlowService.GetInOutCountAsync(start, totalMinutes, cycleNum: 1, host: ip, salt: salt);
                 var resp = JsonSerializer.Deserialize<CustomerFlowResponse>(json);
 
                 int entry = 0, exit = 0, pass = 0;

@@ -1,6 +1,6 @@
 namespace WelbeTia.Models
 {
-    public class AppSettings
+    public partial class AppSettings
     {
         public string? LastPath { get; set; }
         public string? Theme { get; set; }

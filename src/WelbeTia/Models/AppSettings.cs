@@ -2,7 +2,7 @@ using System;
 
 namespace WelbeTia.Models
 {
-    public class AppSettings
+    public partial class AppSettings
     {
         public bool AutoRefreshEnabled { get; set; } = false;
         /// <summary>

@@ -2,7 +2,7 @@ using System.Net;
 
 namespace WelbeTia.Models
 {
-    public class DiscoveredDeviceDto
+    public partial class DiscoveredDeviceDto
     {
         public int? Seq { get; set; }
         public string Name { get; set; } = default!;

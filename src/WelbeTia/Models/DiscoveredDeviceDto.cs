@@ -6,7 +6,7 @@ namespace WelbeTia.Models
     /// Holds what is known about one sensor found on the network; the nullable numbers and flag
     /// stay null when that detail was not reported.
     /// </summary>
-    public sealed class DiscoveredDeviceDto
+    public sealed partial class DiscoveredDeviceDto
     {
         public string HostName { get; set; }
         public string Mac { get; set; }
