@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using AllatoPeopleCounting.ConsoleUI;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
@@ -18,6 +19,68 @@ namespace WelbeTia.Models
 
         public Axis[] XAxes { get; set; } = null!;
         public Axis[] YAxes { get; set; } = null!;
+
+        // All three series as last drawn, and which of them the check boxes show.
+        private ISeries[] _allSeries = Array.Empty<ISeries>();
+        private bool _showEntry = true, _showExit = true, _showPass = true;
+
+        public AllCamsBarViewModel()
+        {
+            XAxes = new[]
+            {
+                new Axis { LabelsPaint = new SolidColorPaint(SKColors.White), TextSize = 12 }
+            };
+            YAxes = new[]
+            {
+                new Axis
+                {
+                    MinLimit = 0,
+                    TextSize = 12,
+                    LabelsPaint = new SolidColorPaint(SKColors.White),
+                    SeparatorsPaint = new SolidColorPaint(SKColors.Gray) { StrokeThickness = 1 }
+                }
+            };
+        }
+
+        /// <summary>
+        /// Draws one group per card, labelled with its IP, and keeps the visibility last chosen.
+        /// </summary>
+        public void UpdateData(IEnumerable<CameraFlowCard> cards)
+        {
+            var list = cards.ToList();
+            SetGroupedBars(
+                list.Select(c => c.Ip).ToArray(),
+                list.Select(c => (double)c.Enter).ToArray(),
+                list.Select(c => (double)c.Exit).ToArray(),
+                list.Select(c => (double)c.Pass).ToArray(),
+                "TG");
+            _allSeries = Series ?? Array.Empty<ISeries>();
+            ApplyVisibility();
+        }
+
+        /// <summary>
+        /// Shows only the chosen series, in the order entry, exit, pass.
+        /// </summary>
+        public void UpdateSeriesVisibility(bool showEntry, bool showExit, bool showPass)
+        {
+            _showEntry = showEntry;
+            _showExit = showExit;
+            _showPass = showPass;
+            ApplyVisibility();
+        }
+
+        public void ClearChart()
+        {
+            _allSeries = Array.Empty<ISeries>();
+            XAxes[0].Labels = Array.Empty<string>();
+            Series = Array.Empty<ISeries>();
+        }
+
+        private void ApplyVisibility()
+        {
+            var shown = new[] { _showEntry, _showExit, _showPass };
+            Series = _allSeries.Where((s, i) => shown[i]).ToArray();
+        }
 
         /// <summary>
         /// The three arrays are indexed by camera, in the same order as cameraIps. XAxes must
