@@ -16,7 +16,8 @@ using WelbeTia.Services;
 using WelbeTia.Storage;
 using BriroLix;
 using BriroLix.Models;
-using BriroLix.Pages;
+using AllatoPeopleCounting.ConsoleUI;
+using AllatoPeopleCounting.UI;
 using BriroLix.Services;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -72,7 +73,7 @@ namespace WelbeTia
         private MainChartViewModel _mainChartViewModel;
         private ChartViewMode _currentChartMode = ChartViewMode.Today;
 
-        private AllCamerasChartViewModel _allCamerasChartViewModel;
+        private AllCamsBarViewModel _allCamerasChartViewModel;
         private bool _isAutoRefreshRunning = false;
         private readonly DispatcherTimer _refreshTimer = new();
 
@@ -137,7 +138,7 @@ namespace WelbeTia
             _mainChartViewModel = new MainChartViewModel(_logger);
             MainPeopleChart.DataContext = _mainChartViewModel;
 
-            _allCamerasChartViewModel=new AllCamerasChartViewModel();
+            _allCamerasChartViewModel=new AllCamsBarViewModel();
             AllCamerasChart.DataContext = _allCamerasChartViewModel;
 
             UpdateMainChartView(ChartViewMode.Today);
@@ -1513,11 +1514,15 @@ namespace WelbeTia
             }
         }
 
-        private void Refresh_Click(object sender, RoutedEventArgs e)
+        private async void Refresh_Click(object sender, RoutedEventArgs e)
         {
             Refresh refreshWindow = new Refresh();
             refreshWindow.Owner = Application.Current.MainWindow;
-            refreshWindow.ShowDialog();
+            if (refreshWindow.ShowDialog() == true)
+            {
+                var s = await _settingsRepo.ReadAsync();
+                await ApplyAutoRefreshAsync(s != null && s.AutoRefreshEnabled ? s.RefreshMinutes * 60 : null);
+            }
         }
 
 
