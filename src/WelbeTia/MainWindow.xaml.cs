@@ -424,7 +424,7 @@ namespace WelbeTia
                         (string username, string password) = kv.Value;
                         try
                         {
-                            var (salt, msg) = await _upgradeService.ConnectAndGetSaltAsync(ip, "admin", password);
+                            var (salt, msg) = await _upgradeService.ConnectAndGetSaltAsync(ip, username, password);
                             if (string.IsNullOrEmpty(salt))
                                 failedIps.Add(ip);
                         }
