@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
 
@@ -80,7 +79,7 @@ namespace BriroLix
                 return;
             }
 
-            if (!Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
+            if (!WelbeTia.User.IsValidEmail(email))
             {
                 ShowError("Please enter a valid email address.");
                 TxtEmail.Focus();

@@ -80,7 +80,7 @@ namespace WelbeTia
             Close();
         }
 
-        private bool IsValidEmail(string email)
+        internal static bool IsValidEmail(string email)
         {
             // very simple email check
             string pattern = @"^[^@\s]+@[^@\s]+\.[^@\s]+$";
