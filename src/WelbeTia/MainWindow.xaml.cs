@@ -1520,8 +1520,8 @@ namespace WelbeTia
             refreshWindow.Owner = Application.Current.MainWindow;
             if (refreshWindow.ShowDialog() == true)
             {
-                var s = await _settingsRepo.ReadAsync();
-                await ApplyAutoRefreshAsync(s != null && s.AutoRefreshEnabled ? s.RefreshMinutes * 60 : null);
+                var s = refreshWindow.Settings;
+                await ApplyAutoRefreshAsync(s.AutoRefreshEnabled ? s.RefreshMinutes * 60 : null);
             }
         }
 

@@ -12,7 +12,12 @@ namespace WelbeTia
     public partial class Refresh : Window
     {
         private readonly ISettingsRepository _settingsRepo = new JsonSettingsRepository();
-        private AppSettings _settings = new AppSettings();
+
+        /// <summary>
+        /// The settings as read, then as saved; MainWindow applies them when the dialog closes
+        /// with true.
+        /// </summary>
+        public AppSettings Settings { get; private set; } = new AppSettings();
 
         public Refresh()
         {
@@ -21,9 +26,9 @@ namespace WelbeTia
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            _settings = await _settingsRepo.ReadAsync() ?? new AppSettings();
-            ChkAutoRefresh.IsChecked = _settings.AutoRefreshEnabled;
-            TxtMinutes.Text = _settings.RefreshMinutes.ToString();
+            Settings = await _settingsRepo.ReadAsync() ?? new AppSettings();
+            ChkAutoRefresh.IsChecked = Settings.AutoRefreshEnabled;
+            TxtMinutes.Text = Settings.RefreshMinutes.ToString();
         }
 
         private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -57,11 +62,11 @@ namespace WelbeTia
                     TxtMinutes.Focus();
                     return;
                 }
-                _settings.RefreshMinutes = minutes;
+                Settings.RefreshMinutes = minutes;
             }
-            _settings.AutoRefreshEnabled = enabled;
+            Settings.AutoRefreshEnabled = enabled;
 
-            await _settingsRepo.UpsertAsync(_settings);
+            await _settingsRepo.UpsertAsync(Settings);
 
             DialogResult = true;
             Close();
