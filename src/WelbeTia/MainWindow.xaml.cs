@@ -238,12 +238,13 @@ namespace WelbeTia
                 int totalPass = 0;
 
                 var now = DateTimeOffset.Now;
-                // Only "Today" and "Week" have their own start here. Every other period, "Monthly"
-                // and "Yearly" included, falls back to one month back from midnight.
+                // "Today", "Week" and "Yearly" have their own start here. Every other period,
+                // "Monthly" included, falls back to one month back from midnight.
                 DateTime startTime = SelectedPeriod switch
                 {
                     "Today" => now.Date,                // Midnight today
                     "Week" => now.Date.AddDays(-7),     // Last 7 days
+                    "Yearly" => new DateTime(now.Year, 1, 1),
                     _ => now.Date.AddMonths(-1)         // Last month
                 };
 
@@ -472,6 +473,7 @@ namespace WelbeTia
                     {
                         "Today" => now.Date,                // Midnight today
                         "Week" => now.Date.AddDays(-7),     // Last 7 days
+                        "Yearly" => new DateTime(now.Year, 1, 1),
                         _ => now.Date.AddMonths(-1)         // Last month
                     };
 

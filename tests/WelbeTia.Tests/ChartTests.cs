@@ -23,6 +23,10 @@ public class ChartTests
         Assert.Empty(vm.Series);
         vm.UpdateSeriesVisibility(true, true);
         Assert.Equal(new[] { "Today Entry", "Yesterday Entry", "Today Exit", "Yesterday Exit" }, vm.Series.Select(s => s.Name));
+
+        vm.ClearChart();
+        vm.UpdateSeriesVisibility(true, true);
+        Assert.Empty(vm.Series);
     }
 
     [Fact]

@@ -179,8 +179,8 @@ namespace WelbeTia.Models
 
         public void ClearChart()
         {
-            // Only the shown series are dropped; the four built series are kept, so a later
-            // visibility update brings the old lines back.
+            // The four built series are dropped too, so a later visibility update shows nothing.
+            _todayEntrySeries = _yestEntrySeries = _todayExitSeries = _yestExitSeries = null;
             Series = Array.Empty<ISeries>();  // Clears the data
                                               // Reset axes to default
             XAxes = new[] { new Axis { Labels = Array.Empty<string>(), TextSize = 12, LabelsPaint = new SolidColorPaint(SKColors.White) } };
