@@ -389,7 +389,8 @@ namespace WelbeTia
 
                 // 0) Ensure credentials exist for every IP (default username/blank password)
                 foreach (var ip in ips)
-                    IpCredentialStore.SaveOrUpdate(ip, username: "admin", password: "");
+                    if (!IpCredentialStore.TryGet(ip, out _, out _))
+                        IpCredentialStore.SaveOrUpdate(ip, username: "admin", password: "");
 
                 // 2) Read credentials from store (no prompt)
                 var creds = IpCredentialStore.GetAll(); // Dictionary<IP, CredPair(Username, Password)>
