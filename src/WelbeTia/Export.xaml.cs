@@ -520,20 +520,14 @@ namespace WelbeTia
                 // Sheet names are the dates, which are unique because day advances by one each
                 // pass.
                 var ws = wb.Worksheets.Add($"{day:yyyy-MM-dd}");
-                var layout = BuildHeader(ws, "ALLATO CUSTOMER FLOW STATISTICS", "Time", ips);
+                var layout = BuildHeader(ws, $"ALLATO CUSTOMER FLOW STATISTICS - Date: {day:dd-MM-yyyy}", "Time", ips);
 
                 // rows: 0..23
                 for (int h = 0; h < 24; h++)
                 {
                     var hStart = new DateTimeOffset(day.Year, day.Month, day.Day, h, 0, 0, localOffset);
                     var hEnd = hStart.AddHours(1);      // exclusive
-                    string datestr = hStart.ToString("dd-MM-yyyy");
 
-                    // This header cell is rewritten on every hour pass with the same date. It also
-                    // overwrites the IP label that BuildHeader merged into A2 and widens the merge
-                    // to the last total column.
-                    ws.Cell(2, 1).Value = "Date: " + datestr;
-                    ws.Range(2, 1, 2, layout.TotalColPass).Merge();
                     ws.Row(2).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
                     ws.Row(2).Style.Font.SetBold().Font.FontSize = 12;
                     // clamp within window
@@ -902,10 +896,9 @@ namespace WelbeTia
             ws.Cell(titleRow, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
             // First label column header over two rows (IP row & Entry/Exit/Pass row)
-            ws.Cell(startDataRow, firstLabelCol).Value = firstLabelHeader;
-            // The label header is written in row 3 and then merged with row 2. Only the top-left
-            // cell keeps its value in a merge, so the header text written here is not kept in the
-            // merged cell.
+            // The label header is written in row 2, the top-left cell of the merge with row 3,
+            // which is the only cell whose value a merge keeps.
+            ws.Cell(topRow, firstLabelCol).Value = firstLabelHeader;
             ws.Range(topRow, firstLabelCol, startDataRow, firstLabelCol)
               .Merge()
               .Style
@@ -974,8 +967,9 @@ namespace WelbeTia
             ws.Range(startDataRow, 1, startDataRow, lastCol).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             ws.Range(startDataRow, 1, startDataRow, lastCol).Style.Font.Bold = true;
 
-            // Merge title across
-            ws.Range(titleRow, 1, titleRow, lastCol).Merge();
+            // Merge title across, up to the column before the From/To range that FinalizeSheet
+            // writes into the last four columns of the title row
+            ws.Range(titleRow, 1, titleRow, Math.Max(1, lastCol - 4)).Merge();
 
             // Freeze title and both header rows
             ws.SheetView.FreezeRows(startDataRow);
