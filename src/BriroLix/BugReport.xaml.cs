@@ -130,6 +130,11 @@ namespace BriroLix
                     Close();
                 }
             }
+            catch (Exception ex)
+            {
+                // The sheet could not take the record; the form stays open to send again.
+                MessageBox.Show(ex.Message, "Bug Report", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             finally
             {
                 BtnSubmit.IsEnabled = true;

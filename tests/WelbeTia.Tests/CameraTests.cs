@@ -1,5 +1,9 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using BriroLix.Services;
 using LiveChartsCore.SkiaSharpView;
@@ -187,6 +191,38 @@ public class CameraTests
         var body = await LenientHttp.GetStringAsync($"http://127.0.0.1:{port}/onvif", TimeSpan.FromSeconds(5));
 
         Assert.Equal("no length here", body);
+        await server;
+        listener.Stop();
+    }
+
+    [Fact]
+    public async Task LenientGetRefusesAServerWhoseCertificateIsNotTrusted()
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // Both the standard client and the raw fallback connect; each is answered over TLS.
+        var server = Task.Run(async () =>
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                using var ssl = new SslStream(client.GetStream());
+                try
+                {
+                    await ssl.AuthenticateAsServerAsync(cert);
+                    await ssl.ReadAsync(new byte[4096]);
+                    await ssl.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\nsecret"));
+                    return;
+                }
+                catch (Exception ex) when (ex is IOException or AuthenticationException) { }
+            }
+        });
+
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        await Assert.ThrowsAsync<AuthenticationException>(() => LenientHttp.GetStringAsync($"https://127.0.0.1:{port}/", TimeSpan.FromSeconds(5)));
         await server;
         listener.Stop();
     }

@@ -97,6 +97,7 @@ namespace BriroLix.Services
         }
         public async Task AppendAsync(BriroLix.Models.FeedbackRecord r, CancellationToken ct = default)
         {
+            FileStream fileStream = null;
             try
             {
                 // When the record has no attachment list, a new one is used, so r.Attachments
@@ -110,7 +111,7 @@ namespace BriroLix.Services
 
                     // FileShare.ReadWrite lets the log be opened while another process is still
                     // writing to it.
-                    var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     var file = new Microsoft.AspNetCore.Http.Internal.FormFile(fileStream, 0, fileStream.Length, "SPCApplicationLog", Path.GetFileName(path))
                     {
                         Headers = new HeaderDictionary
@@ -152,6 +153,11 @@ namespace BriroLix.Services
             catch (Exception ex)
             {
                 _logger.LogError("Error AppendAsync()", ex);
+                throw;
+            }
+            finally
+            {
+                fileStream?.Dispose();
             }
 
 

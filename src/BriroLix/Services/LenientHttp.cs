@@ -22,10 +22,7 @@ namespace BriroLix.Services
             // first try the standard client (handles 99% of servers & all CL responses)
             try
             {
-                using var handler = new HttpClientHandler
-                {
-                    ServerCertificateCustomValidationCallback = (_, _, _, _) => true
-                };
+                using var handler = new HttpClientHandler();
 
                 // Do not follow redirects
                 handler.AllowAutoRedirect = false;
@@ -73,8 +70,7 @@ namespace BriroLix.Services
             // upgrade to TLS if needed
             if (uri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
             {
-                var ssl = new SslStream(stream, false,
-                    (_, _, _, _) => true);
+                var ssl = new SslStream(stream, false);
                 await ssl.AuthenticateAsClientAsync(uri.Host);
                 stream = ssl;
             }
@@ -105,8 +101,12 @@ namespace BriroLix.Services
 
             int bodyStart = headerEnd + sep.Length;
 
-            // check for chunked transfer-encoding in headers
             var headerStr = SafeAscii(all, 0, headerEnd);
+            // an error status gives null, as on the standard path
+            var status = headerStr.Split(' ', 3);
+            if (status.Length < 2 || !status[1].StartsWith('2')) return null;
+
+            // check for chunked transfer-encoding in headers
             if (headerStr.IndexOf("Transfer-Encoding:", StringComparison.OrdinalIgnoreCase) >= 0 &&
                 headerStr.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
             {
