@@ -65,8 +65,7 @@ public class DeviceChecker : IDisposable
                 }));
             }
 
-            // A null from CheckSingleDeviceAsync makes the lambda throw on setting Elapsed, which
-            // faults WhenAll and returns null for the whole batch.
+            // Every check gives a status, so one bad address cannot fault WhenAll.
             var results = await Task.WhenAll(tasks).ConfigureAwait(false);
             return results.ToList();
         }
@@ -78,8 +77,8 @@ public class DeviceChecker : IDisposable
     }
 
     /// <summary>
-    /// Returns a status for any network outcome; null only when building the request fails, for
-    /// example when ip is not a valid host.
+    /// Returns a status for any outcome; when building the request fails, for example when ip is
+    /// not a valid host, the device is offline with the error.
     /// </summary>
     private async Task<DeviceStatus?> CheckSingleDeviceAsync(string ip, TimeSpan timeout)
     {
@@ -137,7 +136,7 @@ public class DeviceChecker : IDisposable
         catch (Exception ex)
         {
             _logger.LogError("Error on CheckSingleDeviceAsync()", ex);
-            return null;
+            return new DeviceStatus { Ip = ip, IsOnline = false, ErrorMessage = ex.Message };
         }
     }
 

@@ -22,6 +22,8 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
     private ISeries[] _series;
     private Axis[] _xAxes;
     private MainWindow.ChartViewMode _currentMode = MainWindow.ChartViewMode.Today;
+    // Counts the loads started, so a load that a later one has overtaken draws nothing.
+    private int _loadId;
     private readonly UpgradeService _upgradeService;
     private readonly ILoggingService _logger;
     private readonly CustomerFlowService _customerFlowService;
@@ -106,12 +108,13 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
 
     /// <summary>
     /// Starts the load for the chosen view without awaiting it, so this returns before data arrives
-    /// and Series and XAxes are replaced later. Each load catches its own exceptions. A blank IP or
-    /// a failed sign-in (no salt) leaves the previous chart in place.
+    /// and Series and XAxes are replaced later, by the latest load only. Each load catches its own
+    /// exceptions. A blank IP or a failed sign-in (no salt) leaves the previous chart in place.
     /// </summary>
     public void ChangeView(MainWindow.ChartViewMode mode, string _selectedIp, string username, string password)
     {
         _currentMode = mode;
+        _loadId++;
         switch (mode)
         {
             case MainWindow.ChartViewMode.Today:
@@ -131,6 +134,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
 
     private async Task LoadTodayDataAsync(string selectedIp, string username, string password)
     {
+        int load = _loadId;
         try
         {
 
@@ -186,6 +190,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
                 "12PM","1PM","2PM","3PM","4PM","5PM","6PM","7PM","8PM","9PM","10PM","11PM"
             }.Take(lastHourToShow).ToArray();
 
+            if (load != _loadId) return;
             CreateSeries(entryData, exitData, passData);
 
             XAxes = new[]
@@ -214,6 +219,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
 
     private async Task LoadWeeklyDataAsync(string selectedIp, string username, string password)
     {
+        int load = _loadId;
         try
         {
             if (string.IsNullOrWhiteSpace(selectedIp))
@@ -260,6 +266,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
                 .Select(i => weekStart.AddDays(i).ToString("dddd", CultureInfo.InvariantCulture))
                 .ToArray();
 
+            if (load != _loadId) return;
             CreateSeries(entryData, exitData, passData);
             XAxes = new[]
             {
@@ -285,6 +292,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
     }
     private async Task LoadMonthlyDataAsync(string selectedIp, string username, string password)
     {
+        int load = _loadId;
         try
         {
             if (string.IsNullOrWhiteSpace(selectedIp))
@@ -310,7 +318,10 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             {
                 root = JsonSerializer.Deserialize<CustomerFlowResponse>(json);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _logger.LogError("LoadMonthlyDataAsync: JSON deserialization error", ex);
+            }
 
             var entryList = root?.CustomerFlowData?.FlowEnterCount ?? new List<int>();
             var exitList = root?.CustomerFlowData?.FlowLeaveCount ?? new List<int>();
@@ -326,6 +337,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
                 .Select(i => monthStart.AddDays(i).ToString("dd MMM", CultureInfo.InvariantCulture))
                 .ToArray();
 
+            if (load != _loadId) return;
             CreateSeries(entryData, exitData, passData);
             XAxes = new[]
             {
@@ -344,6 +356,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
 
     private async Task LoadYearlyDataAsync(string selectedIp, string username, string password)
     {
+        int load = _loadId;
         try
         {
             if (string.IsNullOrWhiteSpace(selectedIp))
@@ -365,7 +378,10 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             {
                 root = JsonSerializer.Deserialize<CustomerFlowResponse>(json);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _logger.LogError("LoadYearlyDataAsync: JSON deserialization error", ex);
+            }
 
             // expecting up to 12 monthly entries
             List<int> entryList = root?.CustomerFlowData?.FlowEnterCount ?? new List<int>();
@@ -383,6 +399,7 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
                 .Select(m => new DateTime(year, m, 1).ToString("MMM yy", CultureInfo.InvariantCulture))
                 .ToArray();
 
+            if (load != _loadId) return;
             CreateSeries(entryData, exitData, passData);
             XAxes = new[]
             {
@@ -449,10 +466,12 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
         Series = _allSeries.ToArray();
     }
     /// <summary>
-    /// Empties both bars and labels so no stale data from the last device or view stays visible.
+    /// Empties both bars and labels so no stale data from the last device or view stays visible,
+    /// and keeps a load still running from drawing.
     /// </summary>
     public void ClearChart()
     {
+        _loadId++;
         Series = Array.Empty<ISeries>();
         XAxes = new[]
         {

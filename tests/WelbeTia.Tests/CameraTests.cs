@@ -99,6 +99,52 @@ public class CameraTests
         foreach (var t in new[] { EarlierToday, threeDaysAgo, threeDaysAgo, twentyDaysAgo }.Where(t => t.Year == Now.Year))
             expected[t.Month - 1]++;
         Assert.Equal(expected, year.enter);
+
+        // A slower earlier load that ends after a later one draws nothing: the yearly counts come
+        // through 127.0.0.12, which holds them until the Today view is drawn.
+        var held = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        using var relay = HoldCounts("127.0.0.12", "127.0.0.4", held, release.Task);
+        vm.ChangeView(MainWindow.ChartViewMode.Yearly, "127.0.0.12", UserName, Password);
+        await held.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await ViewAsync(MainWindow.ChartViewMode.Today);
+        var redrawn = new TaskCompletionSource();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.XAxes)) redrawn.TrySetResult(); };
+        release.SetResult();
+        Assert.NotSame(redrawn.Task, await Task.WhenAny(redrawn.Task, Task.Delay(2000)));
+        Assert.Equal(Now.Hour + 1, vm.XAxes[0].Labels!.Count);
+    }
+
+    /// <summary>
+    /// Relays port 80 of ip to the camera at cameraIp, holding each counts request until release.
+    /// </summary>
+    private static TcpListener HoldCounts(string ip, string cameraIp, TaskCompletionSource held, Task release)
+    {
+        var listener = new TcpListener(IPAddress.Parse(ip), 80);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var from = client;
+                    using var camera = new TcpClient();
+                    await camera.ConnectAsync(cameraIp, 80);
+                    _ = camera.GetStream().CopyToAsync(client.GetStream());
+                    var buffer = new byte[8192];
+                    int read;
+                    while ((read = await client.GetStream().ReadAsync(buffer)) > 0)
+                    {
+                        var text = Encoding.Latin1.GetString(buffer, 0, read);
+                        if (text.Contains("getinfo.cgi")) { held.TrySetResult(); await release; }
+                        await camera.GetStream().WriteAsync(Encoding.Latin1.GetBytes(text.Replace(ip, cameraIp)));
+                    }
+                });
+            }
+        });
+        return listener;
     }
 
     [Fact]
@@ -142,10 +188,12 @@ public class CameraTests
         cams.Start("127.0.0.7", Array.Empty<FlowEvent>());
 
         using var checker = new DeviceChecker(cams.Logger);
-        var results = await checker.CheckDevicesAsync(new[] { "127.0.0.7", "127.0.0.8" }, 25, TimeSpan.FromSeconds(2));
+        // An address that is not a valid host counts as offline and keeps the others' statuses.
+        var results = await checker.CheckDevicesAsync(new[] { "127.0.0.7", "127.0.0.8", "not a host" }, 25, TimeSpan.FromSeconds(2));
 
         Assert.True(results!.Single(r => r.Ip == "127.0.0.7").IsOnline);
         Assert.False(results!.Single(r => r.Ip == "127.0.0.8").IsOnline);
+        Assert.False(results!.Single(r => r.Ip == "not a host").IsOnline);
     }
 
     [Fact]
