@@ -47,7 +47,7 @@ namespace WelbeTia
                 CookieContainer = cookies,
                 UseCookies = true
             });
-
+            Closed += (_, _) => httpClient.Dispose();
 
             // Discovery is always created here, so GetPeopleIpsAsync never returns its fixed list
             // of names.
@@ -1080,8 +1080,8 @@ namespace WelbeTia
                 var resp = JsonSerializer.Deserialize<CustomerFlowResponse>(json);
 
                 int entry = 0, exit = 0, pass = 0;
-                // Counts are read only when Ret is 100. Any other code, or missing data, gives
-                // zeros instead of an error, so a failing camera shows as 0 in its columns.
+                // Counts are read only when Ret is 100. Any other code, or missing data, fails the
+                // export instead of writing zeros as counts.
                 if (resp?.Ret == 100 && resp.CustomerFlowData is not null)
                 {
                     // Take the first element of each list.
@@ -1089,6 +1089,8 @@ namespace WelbeTia
                     exit = resp.CustomerFlowData.FlowLeaveCount?.FirstOrDefault() ?? 0;
                     pass = resp.CustomerFlowData.FlowPassCount?.FirstOrDefault() ?? 0;
                 }
+                else
+                    throw new InvalidOperationException($"Camera {ip} gave no counts (Ret={resp?.Ret}).");
 
                 return (entry, exit, pass);
             }

@@ -1584,7 +1584,7 @@ namespace WelbeTia
                             bool resetSuccess = false;
                             try
                             {
-                                var doc = JsonDocument.Parse(response);
+                                using var doc = JsonDocument.Parse(response);
                                 if (doc.RootElement.TryGetProperty("Ret", out var retElement))
                                 {
                                     if (retElement.GetInt32() == 100)

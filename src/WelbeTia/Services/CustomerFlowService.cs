@@ -316,7 +316,7 @@ namespace WelbeTia.Services
                 var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
                 var body = await response.Content.ReadAsStringAsync();
                 // The body is read before the status check. A non-success status still throws, and
-                // the catch turns it into an empty salt.
+                // the catch logs it and throws it on.
                 response.EnsureSuccessStatusCode();
 
                 // Device returns {"Ret":100,"Salt":"...",...}
@@ -331,9 +331,8 @@ namespace WelbeTia.Services
             catch (Exception ex)
             {
                 _logger.LogError("Error in GetSaltAsync(host: {Host}, port: {Port})", ex);
-                // Failure returns an empty string, not null, so the login that follows still runs
-                // with an empty salt.
-                return string.Empty;
+                // Thrown on, so no login or request is sent without a salt.
+                throw;
             }
         }
 
@@ -366,9 +365,9 @@ namespace WelbeTia.Services
             }
             catch (Exception ex)
             {
-                // Errors are logged and not rethrown, so the caller continues with its request
-                // whether or not login succeeded.
+                // Logged and thrown on, so the caller sends no request after a failed login.
                 _logger.LogError("Error in LoginAsync(host: {Host}, port: {Port}, user: {User})", ex);
+                throw;
             }
         }
 
@@ -399,9 +398,8 @@ namespace WelbeTia.Services
             catch (Exception ex)
             {
                 _logger.LogError("Error in PostJsonAsync(host: {Host}, port: {Port}, path: {Path})", ex);
-                // On any failure the result is an empty string, and callers that parse it as JSON
-                // will throw.
-                return string.Empty;
+                // Thrown on, so the public calls return null rather than an empty body.
+                throw;
             }
         }
 

@@ -21,6 +21,8 @@ namespace WelbeTia.Services
         private int _hUser;
 
         private TaskCompletionSource<bool>? _tcs;
+        // One search at a time: a search fills _found and _tcs, which the bus callback writes.
+        private readonly SemaphoreSlim _searchGate = new SemaphoreSlim(1, 1);
         private string? _lastRawJson;
         private readonly ILoggingService _logger;
         public DeviceDetailServices(ILoggingService logger)
@@ -55,13 +57,14 @@ namespace WelbeTia.Services
             bool checkAuth = false,
             CancellationToken ct = default)
         {
+            await _searchGate.WaitAsync().ConfigureAwait(false);
             try
             {
                 // Timeout is clamped to 2000..10000 ms, e.g. 500 becomes 2000 and 30000 becomes
                 // 10000.
                 if (timeoutMs < 2000) timeoutMs = 2000; if (timeoutMs > 10000) timeoutMs = 10000;
                 // Results from an earlier search are dropped so each call reports only this
-                // search; overlapping calls on one instance share this dictionary and _tcs.
+                // search; an overlapping call on one instance waits for this one to end.
                 _found.Clear();
                 _lastRawJson = null;
                 _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -112,6 +115,10 @@ namespace WelbeTia.Services
             catch (Exception ex)
             {
                 _logger.LogError("Error on DiscoverAsync()" + ex);
+            }
+            finally
+            {
+                _searchGate.Release();
             }
 
             // Any failure is logged and null is returned instead of a list, so callers must handle
@@ -307,7 +314,9 @@ namespace WelbeTia.Services
                     }
                     catch
                     {
-                        // timeout/cancel => thử candidate tiếp theo
+                        // timeout/cancel => thử candidate tiếp theo; the waiter that got no reply
+                        // is removed.
+                        _loginWaiters.TryRemove(seq, out _);
                         continue;
                     }
                 }

@@ -46,10 +46,11 @@ namespace WelbeTia.Services
         private static byte[] EntropyFor(string ip) => Encoding.UTF8.GetBytes("IP::" + ip);
 
         /// <summary>
-        /// Never throws: a missing, blank, unreadable or malformed file all give an empty list, so
-        /// the next save overwrites unreadable content.
+        /// A missing, blank, unreadable or malformed file gives an empty list, so the next save
+        /// overwrites malformed content. For a save, a file that cannot be read throws instead, so
+        /// the stored logins are not overwritten.
         /// </summary>
-        private static List<Entry> LoadRaw()
+        private static List<Entry> LoadRaw(bool forSave = false)
         {
             try
             {
@@ -67,7 +68,7 @@ namespace WelbeTia.Services
 
                 return JsonSerializer.Deserialize<List<Entry>>(json) ?? new List<Entry>();
             }
-            catch
+            catch (Exception ex) when (!forSave || ex is JsonException)
             {
                 return new List<Entry>();
             }
@@ -112,7 +113,16 @@ namespace WelbeTia.Services
                 )
             );
 
-            var list = LoadRaw();
+            List<Entry> list;
+            try
+            {
+                list = LoadRaw(forSave: true);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error saving credentials: " + ex.Message);
+                return;
+            }
             // Host matching ignores case here and in every other lookup, so at most one entry per
             // host is kept.
             var existing = list.FirstOrDefault(e => e.Ip.Equals(ip, StringComparison.OrdinalIgnoreCase));

@@ -19,7 +19,7 @@ namespace WelbeTia.Services
     public class UpgradeService
     {
         private HttpClient _client;
-        private readonly CookieContainer _cookies;
+        private CookieContainer _cookies;
         private readonly ILogger<UpgradeService> _logger;
 
         public UpgradeService(
@@ -77,9 +77,9 @@ namespace WelbeTia.Services
                     ? new Uri(ipAddress)
                     : new Uri($"http://{ipAddress}/");
 
-                // The client is replaced, so later calls go to this device with fresh cookies; the
-                // injected cookie container is no longer attached to it and LogCookies reads from
-                // that container.
+                // The client is replaced, so later calls go to this device with fresh cookies, and
+                // LogCookies reads the new client's container.
+                _cookies = newContainer;
                 _client = new HttpClient(handler)
                 {
                     BaseAddress = baseUri,
