@@ -111,23 +111,23 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
     /// and Series and XAxes are replaced later, by the latest load only. Each load catches its own
     /// exceptions. A blank IP or a failed sign-in (no salt) leaves the previous chart in place.
     /// </summary>
-    public void ChangeView(MainWindow.ChartViewMode mode, string _selectedIp, string username, string password)
+    public void ChangeView(MainWindow.ChartViewMode mode, string selectedIp, string username, string password)
     {
         _currentMode = mode;
         _loadId++;
         switch (mode)
         {
             case MainWindow.ChartViewMode.Today:
-                LoadTodayDataAsync(_selectedIp, username, password);
+                LoadTodayDataAsync(selectedIp, username, password);
                 break;
             case MainWindow.ChartViewMode.Weekly:
-                LoadWeeklyDataAsync(_selectedIp, username, password);
+                LoadWeeklyDataAsync(selectedIp, username, password);
                 break;
             case MainWindow.ChartViewMode.Monthly:
-                LoadMonthlyDataAsync(_selectedIp, username, password);
+                LoadMonthlyDataAsync(selectedIp, username, password);
                 break;
             case MainWindow.ChartViewMode.Yearly:
-                LoadYearlyDataAsync(_selectedIp, username, password);
+                LoadYearlyDataAsync(selectedIp, username, password);
                 break;
         }
     }
@@ -142,7 +142,6 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             {
                 return;
             }
-            string json = string.Empty;
             // A salt is fetched fresh on every load; it is passed to the count request, so without
             // it nothing is fetched.
             var (salt, _) = await _upgradeService.ConnectAndGetSaltAsync(selectedIp, username, password);
@@ -155,9 +154,9 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             DateTimeOffset now = DateTimeOffset.Now;
             DateTimeOffset startOfDay = now.Date;
 
-            // 2) Hourly per-device (fixed): Entry and Exit
+            // 2) Hourly per-device: Entry and Exit
             // Use 60-minute bins from startOfDay, for (24) bins to cover full day
-            json = await _customerFlowService.GetInOutCountAsync(startOfDay, 60, 24, selectedIp, salt);
+            string json = await _customerFlowService.GetInOutCountAsync(startOfDay, 60, 24, selectedIp, salt);
 
             // Deserialize CustomerFlowResponse
             CustomerFlowResponse root = null;
@@ -226,20 +225,18 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             {
                 return;
             }
-            string json = string.Empty;
             var (salt, _) = await _upgradeService.ConnectAndGetSaltAsync(selectedIp, username, password);
             if (string.IsNullOrWhiteSpace(salt))
             {
                 return;
             }
-            DateTimeOffset rawNow = DateTimeOffset.Now;
-            DateTimeOffset now = rawNow.Date;
+            DateTimeOffset today = DateTimeOffset.Now.Date;
             // Six days back from midnight today plus today itself makes seven daily bins, ending
             // with the current day.
-            DateTimeOffset weekStart = now.AddDays(-6);
+            DateTimeOffset weekStart = today.AddDays(-6);
 
             // 7 bins of 1440 minutes each (per day)
-            json = await _customerFlowService.GetInOutCountAsync(weekStart, 1440, 7, selectedIp, salt);
+            string json = await _customerFlowService.GetInOutCountAsync(weekStart, 1440, 7, selectedIp, salt);
 
             CustomerFlowResponse root = null;
             try
@@ -255,9 +252,9 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             var exitList = root?.CustomerFlowData?.FlowLeaveCount ?? new List<int>();
             var passList = root?.CustomerFlowData?.FlowPassCount ?? new List<int>();
 
-            double[] entryData = PadOrTakeList1(entryList, 7);
-            double[] exitData = PadOrTakeList1(exitList, 7);
-            double[] passData = PadOrTakeList1(passList, 7);
+            double[] entryData = PadOrTakeList(entryList, 7);
+            double[] exitData = PadOrTakeList(exitList, 7);
+            double[] passData = PadOrTakeList(passList, 7);
 
             // Day names are built from weekStart with the same one-day step as the request, so
             // label i names the day of bin i; InvariantCulture keeps them in English whatever the
@@ -282,14 +279,6 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             _logger.LogError("Error in LoadWeeklyDataAsync()", ex);
         }
     }
-    private static double[] PadOrTakeList1(List<int> src, int count)
-    {
-        if (count <= 0) return Array.Empty<double>();
-        var arr = new double[count];
-        int n = Math.Min(src?.Count ?? 0, count);
-        for (int i = 0; i < n; i++) arr[i] = src[i];
-        return arr;
-    }
     private async Task LoadMonthlyDataAsync(string selectedIp, string username, string password)
     {
         int load = _loadId;
@@ -299,19 +288,17 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             {
                 return;
             }
-            string json = string.Empty;
             var (salt, _) = await _upgradeService.ConnectAndGetSaltAsync(selectedIp, username, password);
             if (string.IsNullOrWhiteSpace(salt))
             {
                 return;
             }
-            DateTimeOffset rawNow = DateTimeOffset.Now;
-            DateTimeOffset now = rawNow.Date;
+            DateTimeOffset today = DateTimeOffset.Now.Date;
             // Thirty days back plus today gives the 31 daily bins requested below, so the window
             // is a rolling 31 days rather than a calendar month.
-            DateTimeOffset monthStart = now.AddDays(-30);
+            DateTimeOffset monthStart = today.AddDays(-30);
 
-            json = await _customerFlowService.GetInOutCountAsync(monthStart, 1440, 31, selectedIp, salt);
+            string json = await _customerFlowService.GetInOutCountAsync(monthStart, 1440, 31, selectedIp, salt);
 
             CustomerFlowResponse root = null;
             try
@@ -327,9 +314,9 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
             var exitList = root?.CustomerFlowData?.FlowLeaveCount ?? new List<int>();
             var passList = root?.CustomerFlowData?.FlowPassCount ?? new List<int>();
 
-            double[] entryData = PadOrTakeListmonth(entryList, 31);
-            double[] exitData = PadOrTakeListmonth(exitList, 31);
-            double[] passData = PadOrTakeListmonth(passList, 31);
+            double[] entryData = PadOrTakeList(entryList, 31);
+            double[] exitData = PadOrTakeList(exitList, 31);
+            double[] passData = PadOrTakeList(passList, 31);
 
             // Labels come from monthStart with one-day steps so each matches its bin; with -45
             // rotation and size 10, 31 labels such as "05 Mar" fit across the axis.
@@ -364,14 +351,13 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
                 return;
             }
 
-            string json = string.Empty;
             var (salt, _) = await _upgradeService.ConnectAndGetSaltAsync(selectedIp, username, password);
             if (string.IsNullOrWhiteSpace(salt))
             {
                 return;
             }
 
-            json = await _customerFlowService.GetInOutCountYearlyAsync(selectedIp, salt);
+            string json = await _customerFlowService.GetInOutCountYearlyAsync(selectedIp, salt);
 
             CustomerFlowResponse root = null;
             try
@@ -412,18 +398,9 @@ public class MainChartViewModel : System.ComponentModel.INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            _logger.LogError("Error in LoadYearlyData_CurrentYearAsync()", ex);
+            _logger.LogError("Error in LoadYearlyDataAsync()", ex);
         }
     }
-    private static double[] PadOrTakeListmonth(List<int> src, int count)
-    {
-        if (count <= 0) return Array.Empty<double>();
-        var arr = new double[count];
-        int n = Math.Min(src?.Count ?? 0, count);
-        for (int i = 0; i < n; i++) arr[i] = src[i];
-        return arr;
-    }
-
     /// <summary>
     /// Always builds the three series in the order Entry, Exit, Pass with fixed colours; the three
     /// arrays are expected to share one length with the current axis labels.
