@@ -62,20 +62,15 @@ namespace WelbeTia
             // count requests to that camera.
             _upgradeService = new UpgradeService(httpClient, cookies, loggerFactory.CreateLogger<UpgradeService>());
 
-            string deviceip = "";
-            string username = "";
-            string password = "";
-            int pushServerPort = 80;
-
             // The device address and credentials passed here are empty. Each count request instead
             // gets the camera IP and salt as arguments in QueryCountsAsync.
             _customerFlowService = new CustomerFlowService(
                 _logger,
                 httpClient,
-                deviceip,
-                username,
-                password,
-                pushServerPort);
+                "",
+                "",
+                "",
+                80);
 
             // The combos must be filled before SetDefaultDates. Picker changes read the selected
             // combo item, and the text-box handlers look up the time by its position in the items.
@@ -1114,10 +1109,7 @@ namespace WelbeTia
 
             if (_discovery is not null)
             {
-                int scanMode = 1000;
-                int networkSegment = 0;
-                bool advanced = false;
-                var all = await _discovery.DiscoverAsync(scanMode, networkSegment, advanced);
+                var all = await _discovery.DiscoverAsync(1000, 0, checkAuth: false);
                 // A device counts as a people camera only if its host name contains "People",
                 // ignoring case. IPs are de-duplicated, also ignoring case.
                 var peopleIps = all

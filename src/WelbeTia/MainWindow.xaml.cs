@@ -153,11 +153,6 @@ namespace WelbeTia
                 UseCookies = true
             });
 
-            string sign = "";
-            string token = "";
-            string xsign = "";
-            int port = 80;
-
             _discovery = new DeviceDetailServices(_logger);
 
             using var loggerFactory = LoggerFactory.Create(builder => { });
@@ -169,7 +164,7 @@ namespace WelbeTia
             );
 
             _salt = new SaltService(http, loggerFactory.CreateLogger<SaltService>(), cookies);
-            _customerFlowService = new CustomerFlowService(_logger,http,sign,token,xsign,port);
+            _customerFlowService = new CustomerFlowService(_logger, http, "", "", "", 80);
             DataContext = this;
 
 
@@ -202,14 +197,12 @@ namespace WelbeTia
         /// </summary>
         private async Task LoadCameraDataAsync()
         {
-            bool canProceed = true;
-
             if (_isLoading)
                 return;
 
             _isLoading = true;
 
-            if (canProceed && RefreshBtn != null)
+            if (RefreshBtn != null)
             {
                 await Dispatcher.InvokeAsync(() =>
                 {
@@ -346,7 +339,7 @@ namespace WelbeTia
             finally
             {
                 // 🔹 Only uncheck & enable again when finished
-                if (canProceed && RefreshBtn != null)
+                if (RefreshBtn != null)
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
@@ -1440,11 +1433,7 @@ namespace WelbeTia
             }
             finally
             {
-                // dispose checker if it implements IDisposable
-                if (checker is IDisposable disposible)
-                {
-                    disposible.Dispose();
-                }
+                checker.Dispose();
             }
         }
 
