@@ -1136,9 +1136,9 @@ namespace WelbeTia
         {
             if (_upgradeService != null)
             {
-                var (salt, login) = await _upgradeService.ConnectAndGetSaltAsync(ip, username, password);
+                var (salt, message) = await _upgradeService.ConnectAndGetSaltAsync(ip, username, password);
 
-                if (login == "✅ OK - Login succeeded.")
+                if (message == "✅ OK - Login succeeded.")
                 {
                     return salt;
                 }

@@ -358,7 +358,7 @@ namespace WelbeTia
         /// contains "People", checks or creates their logins, asks the user for any that fail, and
         /// then rebuilds the cards and totals in one pass.
         /// </summary>
-        private async Task LoadCameraData11Async()
+        private async Task DiscoverAndLoadCameraDataAsync()
         {
             try
             {
@@ -532,7 +532,7 @@ namespace WelbeTia
             catch (Exception ex)
             {
                 MessageBox.Show("Error loading camera data: " + ex.Message);
-                _logger.LogError("Error in LoadCameraData11Async()", ex);
+                _logger.LogError("Error in DiscoverAndLoadCameraDataAsync()", ex);
             }
         }
         /// <summary>
@@ -545,7 +545,7 @@ namespace WelbeTia
             {
               
                 LoaderOverlay.Visibility = Visibility.Visible;
-                await LoadCameraData11Async();
+                await DiscoverAndLoadCameraDataAsync();
                 await UpdateCameraStatusAsync();
             }
             catch (Exception ex)
@@ -746,14 +746,14 @@ namespace WelbeTia
         /// Marshals the card update onto the UI thread. The returned task completes only after all
         /// four properties have been assigned.
         /// </summary>
-        private Task SetCountsAsync(CameraFlowCard c, int en, int ex, int ps, string mssss)
+        private Task SetCountsAsync(CameraFlowCard card, int enter, int exit, int pass, string errmsg)
         {
             return Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                c.Enter = en;
-                c.Exit = ex;
-                c.Pass = ps;
-                c.Errmsg = mssss;
+                card.Enter = enter;
+                card.Exit = exit;
+                card.Pass = pass;
+                card.Errmsg = errmsg;
             }).Task; // ✅ task waits till UI thread applied
         }
         /// <summary>
@@ -1130,7 +1130,7 @@ namespace WelbeTia
             catch (Exception ex)
             {
                 _viewModel.SetTodayYesterdayEntryExit(new double[24], new double[24], new double[24], new double[24], null, false, false);
-                _logger.LogError($"Error in RebuildTodayVsYesterdayChartAsync()", ex);
+                _logger.LogError($"Error in RebuildChartForSelectionAsync()", ex);
             }
         }
         private void SelectAllCb_Checked(object sender, RoutedEventArgs e)
@@ -1649,7 +1649,7 @@ namespace WelbeTia
                         {
                             string response = await _customerFlowService.ClearInOutCountAsync(card.Ip, 80, username, password);
 
-                            bool resetSuccess = false;
+                            bool clearSuccess = false;
                             try
                             {
                                 using var doc = JsonDocument.Parse(response);
@@ -1657,14 +1657,14 @@ namespace WelbeTia
                                 {
                                     if (retElement.GetInt32() == 100)
                                     {
-                                        resetSuccess = true;
+                                        clearSuccess = true;
                                         RefreshExistingCardsDataAsync();
                                     } 
                                 }
                             }
                             catch { /* Ignore JSON errors */ }
 
-                            if (resetSuccess)
+                            if (clearSuccess)
                                 sb.AppendLine($"{card.Ip}: ✅ Successfully Data Clear");
                             else
                                 sb.AppendLine($"{card.Ip}: ⚠️ Reset failed");

@@ -204,7 +204,7 @@ public class CameraTests
         cams.Start("127.0.0.10", Array.Empty<FlowEvent>(), "IPC-Door");
         var flow = new CustomerFlowService(cams.Logger, new HttpClient(), UserName, Password);
 
-        var ips = await flow.GetHostname(new[] { "127.0.0.9", "127.0.0.10", " " });
+        var ips = await flow.GetPeopleIpsAsync(new[] { "127.0.0.9", "127.0.0.10", " " });
 
         Assert.Equal(new[] { "127.0.0.9" }, ips);
     }

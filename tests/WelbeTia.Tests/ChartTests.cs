@@ -12,7 +12,7 @@ public class ChartTests
         var vm = new ChartViewModel();
         double[] a = { 1, 2 }, b = { 3, 4 }, c = { 5, 6 }, d = { 7, 8 };
 
-        vm.SetTodayYesterdayEntryExit(a, b, c, d, "• 127.0.0.2", sentry: true);
+        vm.SetTodayYesterdayEntryExit(a, b, c, d, "• 127.0.0.2", showEntry: true);
         Assert.Equal(new[] { "Today Entry • 127.0.0.2", "Yesterday Entry • 127.0.0.2" }, vm.Series.Select(s => s.Name));
 
         vm.UpdateSeriesVisibility(false, true);

@@ -33,7 +33,7 @@ public class DiscoveryTests
         Assert.Equal("00:12:41:aa:bb:01", found[0].Mac);
         Assert.Null(found[0].RequiresPassword);
 
-        // The filter of LoadCameraData11Async and Export.GetPeopleIpsAsync.
+        // The filter of DiscoverAndLoadCameraDataAsync and Export.GetPeopleIpsAsync.
         var peopleIps = found
             .Where(d => !string.IsNullOrWhiteSpace(d.HostName) &&
                         d.HostName.Contains("People", StringComparison.OrdinalIgnoreCase) &&

@@ -129,9 +129,9 @@ namespace BriroLix.Services
                 // keeps whatever value the record arrived with.
                 if (list.Count > 0)
                 {
-                    var links1 = await UploadAttachmentsAsync(list);
+                    var links = await UploadAttachmentsAsync(list);
                     // Links are joined with two spaces, and the result fills a single cell.
-                    r.Attachmentslink = string.Join("  ", links1);
+                    r.Attachmentslink = string.Join("  ", links);
                 }
                 r.Software_version = "SPC V1.0.0";
                 var row = new List<object>
@@ -292,7 +292,7 @@ namespace BriroLix.Services
             req.ValueInputOption = SpreadsheetsResource.ValuesResource.UpdateRequest.ValueInputOptionEnum.USERENTERED;
             await req.ExecuteAsync();
         }
-        internal static DateTime hy(string s)
+        internal static DateTime ParseAsUtc(string s)
         {
             // The parsed time is labelled UTC without being converted. When the text cannot be
             // parsed, the current UTC time is returned.

@@ -80,7 +80,7 @@ namespace WelbeTia.Models
         /// </summary>
         public void SetTodayYesterdayEntryExit(double[] todayEntry, double[] yestEntry,
                                        double[] todayExit, double[] yestExit, string? suffix = null,
-                                       bool sentry = false, bool sexit = false)
+                                       bool showEntry = false, bool showExit = false)
         {
             // A blank or whitespace suffix adds nothing, so names stay "Today Entry" and so on;
             // "Hall" gives "Today Entry Hall".
@@ -146,7 +146,7 @@ namespace WelbeTia.Models
                 LineSmoothness = 0.5
             };
 
-            UpdateSeriesVisibility(sentry, sexit);
+            UpdateSeriesVisibility(showEntry, showExit);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -25,7 +25,7 @@ namespace WelbeTia.Services
         private readonly ILoggingService _logger;
 
         /// <summary>
-        /// The stored user and password are used by GetHostname and GetYearReportByMAsync; the
+        /// The stored user and password are used by GetPeopleIpsAsync and GetYearReportByMAsync; the
         /// reset and clear calls take their own credentials instead.
         /// </summary>
         public CustomerFlowService(
@@ -171,7 +171,7 @@ namespace WelbeTia.Services
         /// Scans the given hosts on port 80 and keeps only devices whose HostName contains
         /// "People". It returns their IPs normalised to dotted form, without duplicates.
         /// </summary>
-        public async Task<List<string>> GetHostname(IEnumerable<string> hosts)
+        public async Task<List<string>> GetPeopleIpsAsync(IEnumerable<string> hosts)
         {
             try
             {
@@ -221,7 +221,7 @@ namespace WelbeTia.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError("Error on GetHostname()", ex);
+                _logger.LogError("Error on GetPeopleIpsAsync()", ex);
                 return null;
             }
         }
