@@ -88,7 +88,7 @@ namespace WelbeTia.Models
         /// </summary>
         public void SetGroupedBars(string[] cameraIps, double[] entry, double[] exit, double[] pass, string periodLabel)
         {
-            ((Axis)XAxes[0]).Labels = cameraIps;
+            XAxes[0].Labels = cameraIps;
 
             // A new array is assigned so that the setter raises PropertyChanged, which makes the
             // chart redraw. Changing the existing array in place would not notify the chart.

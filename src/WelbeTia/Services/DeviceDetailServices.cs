@@ -185,7 +185,7 @@ namespace WelbeTia.Services
             string szString, IntPtr pObject, long lParam, int nSeq, IntPtr pUserData, IntPtr pMsg)
         {
             // Search result
-            if (nMsgId == 13001)
+            if (nMsgId == XCloudSdk.ESXSDK_ON_SEARCH_DEVICES)
             {
                 try
                 {
@@ -223,9 +223,8 @@ namespace WelbeTia.Services
                 // Any message whose sequence number matches a pending login completes that waiter
                 // with nParam1, 0 meaning success; TryRemove ensures only one message completes
                 // it.
-                int result = nParam1;
                 if (_loginWaiters.TryRemove(nSeq, out var removed))
-                    removed.TrySetResult(result);
+                    removed.TrySetResult(nParam1);
             }
 
             return 0;
@@ -377,9 +376,6 @@ namespace WelbeTia.Services
             string? S(string name) => obj.TryGetPropertyIgnoreCase(name, out var v) ? v.GetStringSafe() : null;
             int? I(string name) => obj.TryGetPropertyIgnoreCase(name, out var v) ? v.GetIntSafe() : null;
 
-            var rawIp = S("HostIP");
-            var rawGw = S("GateWay");
-            var rawMask = S("Submask");
             var dto = new DiscoveredDeviceDto
             {
                 HostName = S("HostName"),
@@ -389,9 +385,9 @@ namespace WelbeTia.Services
                 Version = S("Version"),
                 BuildDate = S("BuildDate"),
                 OtherFunction = S("OtherFunction"),
-                ip = ParseHexIp(rawIp),
-                Gateway = ParseHexIp(rawGw),
-                SubnetMask = ParseHexIp(rawMask),
+                ip = ParseHexIp(S("HostIP")),
+                Gateway = ParseHexIp(S("GateWay")),
+                SubnetMask = ParseHexIp(S("Submask")),
                 HttpPort = I("HttpPort"),
                 TcpPort = I("TCPPort"),
                 UdpPort = I("UDPPort"),
@@ -451,17 +447,16 @@ namespace WelbeTia.Services
             hex = hex?.Trim();
             if (string.IsNullOrEmpty(hex)) return null;
 
-            string s = hex;
-            if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                s = s[2..];
+            if (hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                hex = hex[2..];
             // Only exactly eight hex digits are accepted, optionally prefixed with 0x; other
             // lengths give null.
-            if (s.Length != 8) return null;
+            if (hex.Length != 8) return null;
 
             uint v;
             try
             {
-                v = Convert.ToUInt32(s, 16);
+                v = Convert.ToUInt32(hex, 16);
             }
             catch
             {
