@@ -372,25 +372,24 @@ namespace WelbeTia
             Mouse.OverrideCursor = Cursors.Wait;
             try
             {
-                // 2) Discover Cam IPs
                 Mouse.OverrideCursor = Cursors.Wait;
                 if (rangeEnd <= rangeStart) { MessageBox.Show("End must be after Start."); return; }
 
-                // 1) Get people cams
+                // Get people cams
                 var ips = await GetPeopleIpsAsync();
                 // An empty discovery result stops the export before any login or file dialog. The
                 // finally block still resets the cursor and hides the overlay.
                 if (ips.Count == 0) { MessageBox.Show("No People cameras found."); return; }
 
-                // 0) Ensure credentials exist for every IP (default username/blank password)
+                // Ensure credentials exist for every IP (default username/blank password)
                 foreach (var ip in ips)
                     if (!IpCredentialStore.TryGet(ip, out _, out _))
                         IpCredentialStore.SaveOrUpdate(ip, username: "admin", password: "");
 
-                // 2) Read credentials from store (no prompt)
+                // Read credentials from store (no prompt)
                 var creds = IpCredentialStore.GetAll(); // Dictionary<IP, CredPair(Username, Password)>
 
-                // 3) Login & get salts cache (using stored creds)
+                // Login & get salts cache (using stored creds)
                 var saltCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // This loops over every stored credential, not only the cameras just discovered.
                 // Cameras stored from earlier runs are also logged in, and exported if they
@@ -410,7 +409,7 @@ namespace WelbeTia
                         System.Diagnostics.Debug.WriteLine($"Login failed for {ip}");
                     }
                 }
-                // 3) Decide grouping (UI-friendly mapping):
+                // Decide grouping (UI-friendly mapping):
                 var spanDays = (rangeEnd - rangeStart).TotalDays;
                 // Worked bands: 1.5 days → Hourly; 7 days → Daily; 31 days → Monthly; 365 days →
                 // Yearly. Each bound is inclusive, so exactly 2.0 days is still Hourly.
@@ -686,7 +685,7 @@ namespace WelbeTia
                 var monthStart = Max(rangeStart, mStart);
                 var monthEnd = Min(effectiveEnd, firstOfNext); // exclusive, clamped
 
-                // ⛑️ Skip empty windows (no month sheet created)
+                // Skip empty windows (no month sheet created)
                 if (monthEnd <= monthStart)
                 {
                     m = firstOfNext;
@@ -742,7 +741,7 @@ namespace WelbeTia
                         ws.Cell(row, layout.TotalColExit).Value = totalExit;
                         ws.Cell(row, layout.TotalColPass).Value = totalPass;
                     }
-                    // ▶ Always move to the next row position for the next day processed
+                    // Always move to the next row position for the next day processed
                     row++;
                 }
 

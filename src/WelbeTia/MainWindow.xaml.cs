@@ -338,7 +338,7 @@ namespace WelbeTia
             }
             finally
             {
-                // 🔹 Only uncheck & enable again when finished
+                // Only uncheck & enable again when finished
                 if (RefreshBtn != null)
                 {
                     await Dispatcher.InvokeAsync(() =>
@@ -348,7 +348,7 @@ namespace WelbeTia
                     });
                 }
 
-                // ✅ Reset the guard so future refreshes allowed
+                // Reset the guard so future refreshes allowed
                 _isLoading = false;
             }
         }
@@ -449,7 +449,7 @@ namespace WelbeTia
                     authWindow.ShowDialog();
                 }
 
-                // 3) Rebuild table
+                // Rebuild table
                 var creds = IpCredentialStore.GetAll();
                 // Unlike LoadCameraDataAsync, this method changes FlowCards directly. It relies on
                 // being called from the UI thread, which the Button_Click handler provides.
@@ -516,12 +516,12 @@ namespace WelbeTia
                     });
                 }
 
-                // 6) Update totals
+                // Update totals
                 TotalEnter = totalEnter;
                 TotalExit = totalExit;
                 TotalPass = totalPass;
 
-                // 7) Update chart
+                // Update chart
                 _allCamerasChartViewModel.UpdateData(FlowCards);
                 _allCamerasChartViewModel?.UpdateSeriesVisibility(
                 EntryCheckBox?.IsChecked ?? true,
@@ -602,7 +602,7 @@ namespace WelbeTia
                 if (existingCards.Count == 0)
                 {
                     _logger.LogWarning("No cards to refresh — triggering initial load.");
-                    await LoadCameraDataAsync(); // ✅ run once if no cards
+                    await LoadCameraDataAsync(); // run once if no cards
                     existingCards = FlowCards.ToList();
                     if (existingCards.Count == 0)
                         return;
@@ -676,7 +676,7 @@ namespace WelbeTia
 
                         if (SelectedPeriod == "Yearly")
                         {
-                            // 👇 For Yearly → Sum ALL months
+                            // For Yearly → Sum ALL months
                             if (resp?.Ret == 100 && resp.CustomerFlowData != null)
                             {
                                 enter = resp.CustomerFlowData.FlowEnterCount?.Sum() ?? 0;
@@ -686,7 +686,7 @@ namespace WelbeTia
                         }
                         else
                         {
-                            // 👇 For Today/Weekly/Monthly → just one value
+                            // For Today/Weekly/Monthly → just one value
                             if (resp?.Ret == 100 && resp.CustomerFlowData != null)
                             {
                                 enter = resp.CustomerFlowData.FlowEnterCount?.FirstOrDefault() ?? 0;
@@ -754,7 +754,7 @@ namespace WelbeTia
                 card.Exit = exit;
                 card.Pass = pass;
                 card.Errmsg = errmsg;
-            }).Task; // ✅ task waits till UI thread applied
+            }).Task; // task waits till UI thread applied
         }
         /// <summary>
         /// The _isAutoRefreshRunning flag skips a tick while the previous one is still awaiting.
@@ -770,8 +770,8 @@ namespace WelbeTia
             try
             {
                 _logger?.LogDebug("Auto-refresh tick");
-                await RefreshExistingCardsDataAsync();   // ✅ Update cards + totals
-                _allCamerasChartViewModel.UpdateData(FlowCards); // ✅ Refresh chart
+                await RefreshExistingCardsDataAsync();   // Update cards + totals
+                _allCamerasChartViewModel.UpdateData(FlowCards); // Refresh chart
                 // If Today → per-hour Today vs Yesterday for the selection
                 if (SelectedPeriod == "Today")
                 {
@@ -904,7 +904,7 @@ namespace WelbeTia
                         "Today" => ChartViewMode.Today,
                         "Week" => ChartViewMode.Weekly,
                         "Monthly" => ChartViewMode.Monthly,
-                        "Yearly" => ChartViewMode.Yearly,      // 👈
+                        "Yearly" => ChartViewMode.Yearly,
                         _ => ChartViewMode.Today
                     };
                     UpdateMainChartView(mode);
@@ -1303,7 +1303,7 @@ namespace WelbeTia
 
                 if (_customerFlowService != null)
                 {
-                    // 🔹 REAL DEVICE FETCH — use exactly same as Auto-Refresh
+                    // REAL DEVICE FETCH — use exactly same as Auto-Refresh
                     string json = await _customerFlowService.GetInOutCountAsync(start, minutes, 1, ip, salt);
                     var resp = JsonSerializer.Deserialize<CustomerFlowResponse>(json);
 

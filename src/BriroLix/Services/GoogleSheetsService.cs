@@ -200,7 +200,7 @@ namespace BriroLix.Services
                 using var stream = f.OpenReadStream();
                 var createReq = _drive.Files.Create(driveFile, stream, f.ContentType ?? "application/octet-stream");
                 createReq.Fields = "id, name, webViewLink, webContentLink, parents";
-                createReq.SupportsAllDrives = true;      // ✅ Shared Drive support
+                createReq.SupportsAllDrives = true;      // Shared Drive support
                 createReq.SupportsTeamDrives = true;     // back-compat (harmless)
 
                 var progress = await createReq.UploadAsync();
@@ -222,7 +222,7 @@ namespace BriroLix.Services
                     var permReq = _drive.Permissions.Create(p, created.Id);
                     permReq.SupportsAllDrives = true;
                     permReq.SupportsTeamDrives = true;
-                    permReq.SendNotificationEmail = false; // ✅ anyone thì nên false
+                    permReq.SendNotificationEmail = false; // anyone thì nên false
                     await permReq.ExecuteAsync();
 
                     // lấy lại metadata cho chắc
